@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VaultMedia.Windows
+{
+    public partial class App : Application
+    {
+    }
+}
