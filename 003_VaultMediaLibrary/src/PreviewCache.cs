@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using VaultMedia.Core;
-using VaultMedia.Core.PasswordKeyDerivation;
+using static VaultMedia.Core.PasswordKeyDerivation;
 
 namespace VaultMedia.Library;
 
