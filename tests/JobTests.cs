@@ -50,6 +50,22 @@ public class LibraryJobTests
     }
 
     [Fact]
+    public void AddFiles_GivesAFileOneId_HoweverItsPathIsWritten()
+    {
+        using var temp = new TempFolder();
+        Directory.CreateDirectory(temp["sub"]);
+        File.WriteAllText(temp["a.vmedia"], "12345");
+        var direct = MediaSource.FromPath(temp["a.vmedia"]);
+        var roundabout = MediaSource.FromPath(Path.Combine(temp["sub"], "..", "a.vmedia"));
+
+        // The window drops a file that is added again by comparing these ids.
+        Assert.Equal(direct.Id, roundabout.Id);
+        Assert.Equal(("a.vmedia", 5L), (roundabout.DisplayName, roundabout.Size));
+        using var reader = new StreamReader(roundabout.Open());
+        Assert.Equal("12345", reader.ReadToEnd());
+    }
+
+    [Fact]
     public void Settings_SaveAndLoad_FallBackToDefaults()
     {
         using var temp = new TempFolder();
