@@ -78,7 +78,7 @@ public sealed class PreviewService(LibVLC engine, PreviewCache cache)
             // Tracks exist but none is video: the preview is only the audio duration. An empty
             // track list still waits for a frame.
             if (media.Tracks.Length != 0 && media.Tracks.All(t => t.TrackType != TrackType.Video))
-                return MediaPreview.Audio(player.Length);
+                return MediaPreview.Audio(Math.Max(0, player.Length));
             var bgra = await capture.Task.WaitAsync(TimeSpan.FromSeconds(8), token);
             // Length is -1 when unknown, so it is clamped to 0.
             return new MediaPreview(Width, Height, Math.Max(0, player.Length), "video", bgra);
