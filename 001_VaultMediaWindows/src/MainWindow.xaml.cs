@@ -84,7 +84,9 @@ public partial class MainWindow : Window
             _playback.Player.Volume = (int)Volume.Value;
             _ready = true;
             _timer.Start();
-            if (_preferences.LastFolder is { } folder) await Scan(folder);
+            // A scan or batch the user started while the engine loaded keeps its guard, so the last
+            // folder is not scanned over it.
+            if (_preferences.LastFolder is { } folder && _operation is null) await Scan(folder);
         }
         catch (Exception exception) { ShowError(exception); }
     }
