@@ -101,13 +101,13 @@ public static class MediaEncryptor
         if (File.Exists(final)) throw new IOException("目标已存在，不会覆盖。");
         // The random partial name keeps concurrent writers apart. The final name appears only
         // after a complete write.
-        string partial=final+"."+Guid.NewGuid().ToString("N")+".partial"; byte[] basic=RandomNumberGenerator.GetBytes(32), plain=null!, cipher=null!; bool partialCreated=false;
+        string partial=final+"."+Guid.NewGuid().ToString("N")+".partial"; byte[] contentKey=RandomNumberGenerator.GetBytes(32), plain=null!, cipher=null!; bool partialCreated=false;
         try
         {
-            cancellationToken.ThrowIfCancellationRequested(); var header=ContainerFormat.Create(length,options.ChunkSize,options.PasswordIterations,password,basic); var hash=SHA256.HashData(header);
+            cancellationToken.ThrowIfCancellationRequested(); var header=ContainerFormat.Create(length,options.ChunkSize,options.PasswordIterations,password,contentKey); var hash=SHA256.HashData(header);
             // The raw content key is wiped once the cipher is constructed. The finally wipes it
             // again if Create throws first.
-            using var aes=new AesGcm(basic,ContainerFormat.TagSize); CryptographicOperations.ZeroMemory(basic);
+            using var aes=new AesGcm(contentKey,ContainerFormat.TagSize); CryptographicOperations.ZeroMemory(contentKey);
             // Pooled arrays may be longer than asked, so every use is sliced by count.
             plain=ArrayPool<byte>.Shared.Rent(options.ChunkSize); cipher=ArrayPool<byte>.Shared.Rent(options.ChunkSize+ContainerFormat.TagSize);
             using (var output=new FileStream(partial,FileMode.CreateNew,FileAccess.Write,FileShare.None,1,FileOptions.SequentialScan))
@@ -127,7 +127,7 @@ public static class MediaEncryptor
             // file is deleted.
             cancellationToken.ThrowIfCancellationRequested(); File.Move(partial,final,false); progress?.Report(new EncryptionProgress(length,length));
         }
-        finally { CryptographicOperations.ZeroMemory(basic); if(plain!=null)ArrayPool<byte>.Shared.Return(plain,true); if(cipher!=null)ArrayPool<byte>.Shared.Return(cipher,true); if(partialCreated && File.Exists(partial)) File.Delete(partial); }
+        finally { CryptographicOperations.ZeroMemory(contentKey); if(plain!=null)ArrayPool<byte>.Shared.Return(plain,true); if(cipher!=null)ArrayPool<byte>.Shared.Return(cipher,true); if(partialCreated && File.Exists(partial)) File.Delete(partial); }
     }
 }
 public sealed class EncryptedMediaStream:Stream

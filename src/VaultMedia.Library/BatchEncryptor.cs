@@ -23,11 +23,11 @@ public static class BatchEncryptor
         // starts.
         string output = AvailablePath(outputFolder, source.DisplayName);
         // Index is reported 1-based, so the first of 3 inputs shows as 1 of 3.
-        var local = new InlineProgress(p => progress?.Report(new BatchProgress(index + 1, inputs.Count, source.DisplayName, p.CompletedBytes, p.TotalBytes)));
+        var itemProgress = new InlineProgress(p => progress?.Report(new BatchProgress(index + 1, inputs.Count, source.DisplayName, p.CompletedBytes, p.TotalBytes)));
         try
         {
           using Stream stream = source.Open();
-          MediaEncryptor.EncryptStream(stream, source.Size, output, password.Span, options, local, cancellationToken);
+          MediaEncryptor.EncryptStream(stream, source.Size, output, password.Span, options, itemProgress, cancellationToken);
           results.Add(new BatchItemResult(source.Id, output, null));
         }
         catch (OperationCanceledException) { throw; }

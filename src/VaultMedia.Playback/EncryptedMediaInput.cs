@@ -5,7 +5,7 @@ namespace VaultMedia.Playback;
 
 public sealed class EncryptedMediaInput : MediaInput
 {
-    private readonly EncryptedMediaStream stream;
+    private readonly EncryptedMediaStream _stream;
     private volatile bool _stop;
     private Exception? _error;
     private long _readCalls;
@@ -13,13 +13,13 @@ public sealed class EncryptedMediaInput : MediaInput
 
     public EncryptedMediaInput(EncryptedMediaStream source)
     {
-        stream = source;
+        _stream = source;
         CanSeek = true;
     }
 
     public Exception? LastError => Volatile.Read(ref _error);
-    public int BufferCapacityBytes => stream.BufferCapacityBytes;
-    public long BlocksDecrypted => stream.BlocksDecrypted;
+    public int BufferCapacityBytes => _stream.BufferCapacityBytes;
+    public long BlocksDecrypted => _stream.BlocksDecrypted;
     public long ReadCalls => Interlocked.Read(ref _readCalls);
     public long SeekCalls => Interlocked.Read(ref _seekCalls);
     public void RequestStop() => _stop = true;
@@ -31,8 +31,8 @@ public sealed class EncryptedMediaInput : MediaInput
         if (_stop) return false;
         try
         {
-            stream.Position = 0;
-            size = (ulong)stream.Length;
+            _stream.Position = 0;
+            size = (ulong)_stream.Length;
             return true;
         }
         catch (Exception exception)
@@ -55,7 +55,7 @@ public sealed class EncryptedMediaInput : MediaInput
             Interlocked.Increment(ref _readCalls);
             // The length is capped at int.MaxValue because a span length is an int; a larger uint
             // would turn negative in the cast.
-            return stream.Read(new Span<byte>((void*)buf, (int)Math.Min(length, int.MaxValue)));
+            return _stream.Read(new Span<byte>((void*)buf, (int)Math.Min(length, int.MaxValue)));
         }
         catch (Exception exception)
         {
@@ -70,7 +70,7 @@ public sealed class EncryptedMediaInput : MediaInput
         try
         {
             Interlocked.Increment(ref _seekCalls);
-            stream.Position = (long)offset;
+            _stream.Position = (long)offset;
             return true;
         }
         catch (Exception exception)
@@ -93,7 +93,7 @@ public sealed class EncryptedMediaInput : MediaInput
         if (disposing)
         {
             RequestStop();
-            stream.Dispose();
+            _stream.Dispose();
         }
         base.Dispose(disposing);
     }

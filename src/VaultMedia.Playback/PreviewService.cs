@@ -33,8 +33,8 @@ public sealed class PreviewService(LibVLC engine, PreviewCache cache)
 
     private async Task<MediaPreview?> DecodeAsync(MediaSource source, ReadOnlyMemory<char> password, CancellationToken token)
     {
-        using var window = await Task.Run(() => new EncryptedMediaStream(source.Open(), password.Span, leaveOpen: false), token);
-        using var input = new EncryptedMediaInput(window);
+        using var stream = await Task.Run(() => new EncryptedMediaStream(source.Open(), password.Span, leaveOpen: false), token);
+        using var input = new EncryptedMediaInput(stream);
         using var media = new Media(engine, input);
         media.AddOption(":no-audio"); media.AddOption(":no-spu"); media.AddOption(":avcodec-hw=none");
         using var player = new MediaPlayer(engine);
