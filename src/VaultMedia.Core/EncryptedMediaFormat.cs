@@ -33,10 +33,10 @@ internal static class ContainerFormat
         try
         {
             PasswordKeyDerivation.Pbkdf2Sha256(password, h.AsSpan(32, 16), k, iterations);
-            using var aes = new AesGcm(k, 16);
+            using var aes = new AesGcm(k, TagSize);
             // The first 76 bytes are the associated data, so any edit to chunk size, iterations,
             // length, salt or nonce makes unwrapping fail.
-            aes.Encrypt(h.AsSpan(64, 12), contentKey, h.AsSpan(76, 32), h.AsSpan(108, 16), h.AsSpan(0, 76));
+            aes.Encrypt(h.AsSpan(64, 12), contentKey, h.AsSpan(76, 32), h.AsSpan(108, TagSize), h.AsSpan(0, 76));
             return h;
         }
         finally { CryptographicOperations.ZeroMemory(k); }
@@ -52,10 +52,10 @@ internal static class ContainerFormat
         try
         {
             PasswordKeyDerivation.Pbkdf2Sha256(password, h.AsSpan(32, 16), k, iterations);
-            using var aes = new AesGcm(k, 16);
+            using var aes = new AesGcm(k, TagSize);
             // A wrong password and a tampered header both fail here with a CryptographicException.
             // The catch wipes the partly written key.
-            aes.Decrypt(h.AsSpan(64, 12), h.AsSpan(76, 32), h.AsSpan(108, 16), key, h.AsSpan(0, 76));
+            aes.Decrypt(h.AsSpan(64, 12), h.AsSpan(76, 32), h.AsSpan(108, TagSize), key, h.AsSpan(0, 76));
             return (length, chunk, key);
         }
         catch { CryptographicOperations.ZeroMemory(key); throw; }
@@ -118,7 +118,7 @@ public static class MediaEncryptor
                 Span<byte> nonce=stackalloc byte[12], aad=stackalloc byte[44]; long at=0, index=0; var timer=System.Diagnostics.Stopwatch.StartNew(); progress?.Report(new EncryptionProgress(0,length));
                 // Progress is reported at most every 100 ms. ReadExactly throws if the source ends
                 // early.
-                while(at<length){ cancellationToken.ThrowIfCancellationRequested(); int count=(int)Math.Min(options.ChunkSize,length-at); source.ReadExactly(plain.AsSpan(0,count)); ContainerFormat.Block(hash,index++,count,nonce,aad); aes.Encrypt(nonce,plain.AsSpan(0,count),cipher.AsSpan(0,count),cipher.AsSpan(count,16),aad); output.Write(cipher.AsSpan(0,count+16)); at+=count; if(timer.ElapsedMilliseconds>=100){progress?.Report(new EncryptionProgress(at,length));timer.Restart();}}
+                while(at<length){ cancellationToken.ThrowIfCancellationRequested(); int count=(int)Math.Min(options.ChunkSize,length-at); source.ReadExactly(plain.AsSpan(0,count)); ContainerFormat.Block(hash,index++,count,nonce,aad); aes.Encrypt(nonce,plain.AsSpan(0,count),cipher.AsSpan(0,count),cipher.AsSpan(count,ContainerFormat.TagSize),aad); output.Write(cipher.AsSpan(0,count+ContainerFormat.TagSize)); at+=count; if(timer.ElapsedMilliseconds>=100){progress?.Report(new EncryptionProgress(at,length));timer.Restart();}}
                 // A further byte means the source outgrew the length already written into the
                 // header. Flush(true) puts the data on disk before the rename.
                 if(source.ReadByte()!=-1) throw new IOException("输入长度发生变化。"); output.Flush(true);
@@ -162,7 +162,7 @@ public sealed class EncryptedMediaStream:Stream
     /// valid. For example, chunk 2 of 1,048,576 bytes sits at 128 + 2 × 1,048,592 = 2,097,312. Any
     /// failure faults the stream for good.
     /// </summary>
-    void Load(long index) { if(_cacheIndex==index)return; _cacheIndex=-1; int n=(int)Math.Min(_chunk,_length-checked(index*_chunk)); Span<byte> nonce=stackalloc byte[12],aad=stackalloc byte[44]; try {_source.Position=checked(128+index*(_chunk+16)); _source.ReadExactly(_cipher.AsSpan(0,n+16)); ContainerFormat.Block(_hash,index,n,nonce,aad); _aes.Decrypt(nonce,_cipher.AsSpan(0,n),_cipher.AsSpan(n,16),_plain.AsSpan(0,n),aad); _cacheIndex=index; Interlocked.Increment(ref _blocks); Interlocked.Add(ref _ciphertextBytesRead,n+16);} catch{_faulted=true;CryptographicOperations.ZeroMemory(_plain);throw;}}
+    void Load(long index) { if(_cacheIndex==index)return; _cacheIndex=-1; int n=(int)Math.Min(_chunk,_length-checked(index*_chunk)); Span<byte> nonce=stackalloc byte[12],aad=stackalloc byte[44]; try {_source.Position=checked(ContainerFormat.HeaderSize+index*(_chunk+ContainerFormat.TagSize)); _source.ReadExactly(_cipher.AsSpan(0,n+ContainerFormat.TagSize)); ContainerFormat.Block(_hash,index,n,nonce,aad); _aes.Decrypt(nonce,_cipher.AsSpan(0,n),_cipher.AsSpan(n,ContainerFormat.TagSize),_plain.AsSpan(0,n),aad); _cacheIndex=index; Interlocked.Increment(ref _blocks); Interlocked.Add(ref _ciphertextBytesRead,n+ContainerFormat.TagSize);} catch{_faulted=true;CryptographicOperations.ZeroMemory(_plain);throw;}}
     /// <summary>
     /// Seeking past the end is allowed, and reads there return 0.
     /// </summary>
