@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using VaultMedia.Core;
 namespace VaultMedia.Library;
 public readonly record struct BatchProgress(int Index, int Count, string Name, long CompletedBytes, long TotalBytes);

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent; using VaultMedia.Core;
 namespace VaultMedia.Library;
 public sealed record MediaSource(string Id, string DisplayName, long Size, Func<Stream> Open)
 {

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent; using System.Diagnostics;
 namespace VaultMedia.Library;
 /// <summary>
 /// Audio previews carry only a duration, with zero size and no pixels.

@@ -1,4 +1,4 @@
-using System.Collections.Concurrent; using System.Text.Json;
+using System.Text.Json;
 namespace VaultMedia.Library;
 public sealed record PlaybackPreferences
 {

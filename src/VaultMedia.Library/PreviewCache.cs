@@ -1,8 +1,6 @@
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using VaultMedia.Core;
 using static VaultMedia.Core.PasswordKeyDerivation;
 
 namespace VaultMedia.Library;
@@ -37,7 +35,7 @@ public sealed class PreviewCache : IDisposable
 		}
 		if (salt.Length != 16) throw new InvalidDataException("缩略图缓存盐值无效。");
 		_key = new byte[32];
-		Pbkdf2Sha256.Invoke(password, salt, _key, 600000);
+		Pbkdf2Sha256(password, salt, _key, 600000);
 	}
 	/// Returns null for a missing, oversized or unreadable object.
 	public MediaPreview? Read(string fingerprint)

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using LibVLCSharp.Shared;
-using MediaTrack = LibVLCSharp.Shared.MediaTrack;
 using VaultMedia.Core;
 using VaultMedia.Library;
 

@@ -8,7 +8,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Windows.Threading;
 using LibVLCSharp.Shared;
-using VaultMedia.Core;
 using VaultMedia.Library;
 using VaultMedia.Playback;
 
@@ -549,8 +548,7 @@ public partial class MainWindow : Window
 
     private void ToggleListClick(object sender, RoutedEventArgs e)
     {
-        var wasVisible = LibraryPane.Visibility == Visibility.Visible;
-        var visible = !wasVisible;
+        var visible = LibraryPane.Visibility != Visibility.Visible;
         LibraryPane.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
         LibraryColumn.MinWidth = visible ? 280 : 0;
         LibraryColumn.Width = new(visible ? 330 : 0);
